@@ -2,45 +2,78 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
-using TelviRel.Windows;
+using TelviRel.Stubs;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace TelviRel.Windows.Tests {
     /// <summary>
-    /// Runs the program's window on a thread of its own with its own message loop, as Main does,
-    /// since the code awaits on the UI thread. The test thread reads and clicks through Invoke.
+    /// Opens the program's window on a UI thread with its own message loop, as Main runs it, since
+    /// the code awaits on the UI thread; the test thread reads and clicks through Invoke. All windows
+    /// share that one thread: Mono's WinForms posts every await's continuation to the first thread
+    /// that ran its synchronization context.
     /// </summary>
     internal sealed class Ui : IDisposable {
+        internal const string Email = "player@example.com", Password = "secret-1", Game = "Astro Bot";
         internal static string ServerFile { get { return Path.Combine(Application.StartupPath, "server-url.txt"); } }
-        private readonly Thread thread;
+        private static readonly Control loop = StartLoop();
         internal AppWindow Window { get; private set; }
 
-        internal Ui() {
+        private static Control StartLoop() {
+            Control marshal = null; ManualResetEventSlim ready = new ManualResetEventSlim();
+            Thread thread = new Thread(() => { marshal = new Control(); marshal.CreateControl(); ready.Set(); Application.Run(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA); thread.Start(); ready.Wait();
+            return marshal;
+        }
+
+        /// <summary>The server stand-in on a free port, or on the given one.</summary>
+        internal static PilotServer Pilot(int port = 0) {
+            if (port == 0) { TcpListener free = new TcpListener(IPAddress.Loopback, 0); free.Start(); port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop(); }
+            return new PilotServer(port, Email, Password, Game);
+        }
+
+        /// <summary>Points server-url.txt at the server (none: no file) and opens the window.</summary>
+        internal Ui(string server = null) {
+            if (server == null) File.Delete(ServerFile); else File.WriteAllText(ServerFile, server);
             ManualResetEventSlim shown = new ManualResetEventSlim();
-            thread = new Thread(() => { Window = new AppWindow(); Window.Shown += delegate { shown.Set(); }; Application.Run(Window); });
-            thread.SetApartmentState(ApartmentState.STA); thread.IsBackground = true; thread.Start();
+            Window = Do(() => { AppWindow window = new AppWindow(); window.Shown += delegate { shown.Set(); }; window.Show(); return window; });
             Assert.True(shown.Wait(TimeSpan.FromSeconds(20)), "the window did not open");
         }
 
-        internal T Do<T>(Func<T> action) { return (T)Window.Invoke(action); }
+        internal T Do<T>(Func<T> action) { return (T)loop.Invoke(action); }
 
-        /// <summary>Every visible control of every open form, dialogs included.</summary>
-        internal List<Control> Controls() {
+        /// <summary>The first control of any open form, dialogs included, by accessible name, else by text.</summary>
+        internal Control Find(string name, bool hidden = false) { return Find(item => item.AccessibleName == name, hidden) ?? Find(item => item.Text == name, hidden); }
+        internal Control Find(Func<Control, bool> match, bool hidden = false) {
             return Do(() => {
-                List<Control> all = new List<Control>(); Stack<Control> next = new Stack<Control>(Application.OpenForms.Cast<Form>());
-                while (next.Count > 0) { Control item = next.Pop(); if (!item.Visible) continue; all.Add(item); foreach (Control child in item.Controls) next.Push(child); }
-                return all;
+                Stack<Control> next = new Stack<Control>(Application.OpenForms.Cast<Form>());
+                while (next.Count > 0) { Control item = next.Pop(); if (!hidden && !item.Visible) continue; if (match(item)) return item; foreach (Control child in item.Controls) next.Push(child); }
+                return null;
             });
         }
-        internal Control Find(string text) { return Controls().FirstOrDefault(item => item.Text == text || item.AccessibleName == text); }
-        internal void Type(string name, string text) { Control box = Wait(() => Find(name)); Do(() => box.Text = text); }
-        /// <summary>Posted, not sent, because a click may open a modal dialog.</summary>
-        internal void Click(string text) { Button button = (Button)Wait(() => Find(text)); Window.BeginInvoke((Action)button.PerformClick); }
         internal string Text(string name) { Control item = Find(name); return item == null ? null : Do(() => item.Text); }
+        internal void Type(string name, string text) { Control box = Wait(() => Find(name)); Do(() => box.Text = text); }
+        /// <summary>
+        /// Posted, not sent, because a click may open a modal dialog. PerformClick skips a hidden
+        /// button (the dashboard's stop button under the game page), so that one's Click is raised.
+        /// </summary>
+        internal void Click(string text, bool hidden = false) {
+            Button button = (Button)Wait(() => Find(text, hidden));
+            MethodInfo raise = typeof(Button).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic);
+            loop.BeginInvoke((Action)delegate { if (hidden) raise.Invoke(button, new object[] { EventArgs.Empty }); else button.PerformClick(); });
+        }
+
+        internal void SignIn(bool remember) {
+            Type("Почта", Email); Type("Пароль", Password);
+            CheckBox box = (CheckBox)Wait(() => Find("Запомнить вход")); Do(() => box.Checked = remember);
+            Click("Войти"); Wait(() => Find("Игровое время"));
+        }
 
         internal T Wait<T>(Func<T> probe, int seconds = 20) where T : class {
             DateTime end = DateTime.UtcNow.AddSeconds(seconds);
@@ -48,9 +81,9 @@ namespace TelviRel.Windows.Tests {
         }
         internal void WaitFor(Func<bool> condition, int seconds = 20) { Wait(() => condition() ? "" : null, seconds); }
 
+        /// <summary>Closes the topmost open form until the window is gone, dialogs first.</summary>
         public void Dispose() {
-            if (thread.IsAlive) Window.BeginInvoke((Action)Window.Close);
-            thread.Join(TimeSpan.FromSeconds(20));
+            while (!Do(() => Window.IsDisposed)) { loop.BeginInvoke((Action)delegate { Application.OpenForms[Application.OpenForms.Count - 1].Close(); }); Thread.Sleep(200); }
             File.Delete(ServerFile);
         }
     }
