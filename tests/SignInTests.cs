@@ -53,24 +53,23 @@ namespace TelviRel.Windows.Tests {
         /// site's form, then its redirect to the loopback callback.
         /// </summary>
         [Fact]
-        public void BrowserHandoffGivesSignedInCookie() {
-            using (PilotServer pilot = Ui.Pilot()) using (BrowserSignIn handoff = new BrowserSignIn()) using (CancellationTokenSource cancel = new CancellationTokenSource()) {
-                CookieContainer cookies = new CookieContainer(); JavaScriptSerializer json = new JavaScriptSerializer();
+        public async Task BrowserHandoffGivesSignedInCookie() {
+            using (PilotServer pilot = Ui.Pilot()) using (BrowserSignIn handoff = new BrowserSignIn()) using (CancellationTokenSource cancel = new CancellationTokenSource(TimeSpan.FromSeconds(30))) {
+                CookieContainer cookies = new CookieContainer();
                 string request = (string)Json(pilot.Address + "/api/auth/windows/start", new { challenge = handoff.Challenge, state = handoff.State, port = handoff.Port }, cookies)["request"];
                 Task<string> code = Task.Run(() => handoff.WaitForCode(cancel.Token));
-                string loopback = "http://127.0.0.1:" + handoff.Port + "/telvirel-sign-in?code=" + new string('c', 64) + "&state=";
-                Assert.Equal(404, Send(loopback + new string('a', 64), null, null, null).Item1);
-                Assert.False(code.Wait(300));
+                string loopback = "http://127.0.0.1:" + handoff.Port + "/telvirel-sign-in?code=" + new string('c', 64) + "&state=" + new string('a', 64);
+                Assert.Equal(404, Send(loopback, null, null, null).Item1);
+                await Task.Delay(300);
+                Assert.False(code.IsCompleted);
 
                 Tuple<int, string, string> approval = Send(pilot.Address + "/site/windows", "mode=login&request=" + request + "&email=" + Uri.EscapeDataString(Ui.Email) + "&password=" + Ui.Password, "application/x-www-form-urlencoded", null);
                 Assert.Equal(302, approval.Item1);
                 Task<Tuple<int, string, string>> browser = Task.Run(() => Send(approval.Item3, null, null, null));
-                Assert.True(code.Wait(10000));
-                Json(pilot.Address + "/api/auth/windows/exchange", new { request, code = code.Result, verifier = handoff.Verifier }, cookies);
+                Json(pilot.Address + "/api/auth/windows/exchange", new { request, code = await code, verifier = handoff.Verifier }, cookies);
                 Assert.Equal(Ui.Email, ((Dictionary<string, object>)Json(pilot.Address + "/api/me", null, cookies)["user"])["email"]);
                 handoff.Complete(true);
-                Assert.Equal(200, browser.Result.Item1);
-                cancel.Cancel();
+                Assert.Equal(200, (await browser).Item1);
             }
         }
 
