@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using TelviRel.Stubs;
@@ -25,10 +26,27 @@ namespace TelviRel.Windows.Tests {
         private static readonly Control loop = StartLoop();
         internal AppWindow Window { get; private set; }
 
+        [DllImport("libX11.so.6")] private static extern IntPtr XOpenDisplay(IntPtr name);
+        [DllImport("libX11.so.6")] private static extern int XCloseDisplay(IntPtr display);
+
+        /// <summary>
+        /// Mono's WinForms opens the X display once a process and, when that one try fails (seen
+        /// here once in many runs), never again; so the display is tried until it answers, and a
+        /// loop that could not start fails the test instead of leaving it waiting.
+        /// </summary>
         private static Control StartLoop() {
-            Control marshal = null; ManualResetEventSlim ready = new ManualResetEventSlim();
-            Thread thread = new Thread(() => { marshal = new Control(); marshal.CreateControl(); ready.Set(); Application.Run(); }) { IsBackground = true };
+            if (Environment.OSVersion.Platform == PlatformID.Unix) {
+                IntPtr display = IntPtr.Zero;
+                for (int tries = 0; tries < 100 && (display = XOpenDisplay(IntPtr.Zero)) == IntPtr.Zero; tries++) Thread.Sleep(100);
+                Assert.NotEqual(IntPtr.Zero, display); XCloseDisplay(display);
+            }
+            Control marshal = null; Exception failure = null; ManualResetEventSlim ready = new ManualResetEventSlim();
+            Thread thread = new Thread(() => {
+                try { marshal = new Control(); marshal.CreateControl(); } catch (Exception error) { failure = error; }
+                ready.Set(); if (failure == null) Application.Run();
+            }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA); thread.Start(); ready.Wait();
+            if (failure != null) throw failure;
             return marshal;
         }
 
@@ -81,9 +99,9 @@ namespace TelviRel.Windows.Tests {
         }
         internal void WaitFor(Func<bool> condition, int seconds = 20) { Wait(() => condition() ? "" : null, seconds); }
 
-        /// <summary>Closes the topmost open form until the window is gone, dialogs first.</summary>
+        /// <summary>Closes the topmost open form, a dialog first, until the window is gone.</summary>
         public void Dispose() {
-            while (!Do(() => Window.IsDisposed)) { loop.BeginInvoke((Action)delegate { Application.OpenForms[Application.OpenForms.Count - 1].Close(); }); Thread.Sleep(200); }
+            while (!Do(() => { if (!Window.IsDisposed) Application.OpenForms[Application.OpenForms.Count - 1].Close(); return Window.IsDisposed; })) Thread.Sleep(100);
             File.Delete(ServerFile);
         }
     }
