@@ -626,7 +626,6 @@ namespace TelviRel.Windows {
             // loading makes overlapping ticks skip rather than queue. refresh.Enabled doubles as
             // the flag that the dashboard is live, since EndBeforeExit stops the timer.
             if (loading || stopping || closing || games == null || games.IsDisposed || !refresh.Enabled) return; loading = true;
-            string daemonNotice = notice;
             try {
                 if (sessionId != null) {
                     string active = sessionId;
@@ -636,23 +635,23 @@ namespace TelviRel.Windows {
                     if (closing || stopping || !refresh.Enabled || active != sessionId) return;
                     // A heartbeat without availableSeconds keeps the last shown balance.
                     if (heartbeat.TryGetValue("availableSeconds", out object heartbeatSeconds)) SetWallet(Convert.ToInt32(heartbeatSeconds));
-                    Dictionary<string, object> active_session = heartbeat["session"] as Dictionary<string, object>;
-                    await RenderSession(active_session);
+                    Dictionary<string, object> activeSession = heartbeat["session"] as Dictionary<string, object>;
+                    await RenderSession(activeSession);
                     // A session that is still running skips ReloadGames. The list is reloaded only
                     // when there is no session, or after RenderSession has cleared it and its end
                     // reason is chosen.
                     if (sessionId != null) return;
-                    daemonNotice = EndMessage(active_session);
+                    notice = EndMessage(activeSession);
                 }
                 await ReloadGames();
-            } catch (Exception error) { daemonNotice = error.Message; }
+            } catch (Exception error) { notice = error.Message; }
             finally {
                 loading = false;
                 if (!closing && refresh.Enabled) {
                     UpdateButtons();
                     // An error or end notice replaces the status text that UpdateButtons has just
                     // written.
-                    if (daemonNotice != "" && !stopping) gameStatus.Text = daemonNotice;
+                    if (notice != "" && !stopping) gameStatus.Text = notice;
                 }
             }
         }
